@@ -139,9 +139,9 @@ public partial class AccountWindow : Window
         SetBusy(true);
         try
         {
-            // showNoUpdateMessage is true because the user asked for this check, so a "no update"
+            // notifyWhenCurrent is true because the user asked for this check, so a "no update"
             // result is reported rather than kept silent.
-            await App.CheckForUpdatesAsync(this, showNoUpdateMessage: true);
+            await App.CheckForUpdatesAsync(this, notifyWhenCurrent: true);
         }
         finally
         {

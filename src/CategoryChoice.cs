@@ -1,0 +1,3 @@
+namespace SymbolTracker;
+
+public sealed record CategoryChoice(string Name);
