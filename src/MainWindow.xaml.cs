@@ -33,6 +33,7 @@ public partial class MainWindow : Window
         }
 
         ApplyLocalizedUi();
+        AddColumns();
         SymbolsGrid.ItemsSource = _config.Symbols;
         UpdateTitle();
     }
@@ -53,7 +54,13 @@ public partial class MainWindow : Window
         {
             StatusText.Text = L("Ready");
         }
+    }
 
+    /// <summary>
+    /// One column per saved period, between the symbol's own columns and its next earnings date.
+    /// </summary>
+    private void AddColumns()
+    {
         SymbolsGrid.Columns.Add(TextColumn(L("ColumnSymbol"), nameof(SymbolItem.Symbol)));
         SymbolsGrid.Columns.Add(TextColumn(L("ColumnName"), nameof(SymbolItem.DisplayName)));
         SymbolsGrid.Columns.Add(TextColumn(L("ColumnCategory"), nameof(SymbolItem.Category)));
