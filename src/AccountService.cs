@@ -62,7 +62,7 @@ public sealed class AccountService
         using var http = GatewayHttp.CreateClient();
         using var response = await http.PostAsJsonAsync(
             "v1/auth/device-transfer/request", new { email, password, deviceKey = _deviceKey });
-        var answer = await GatewayHttp.ReadAsync<DeviceTransferAnswer>(response);
+        var answer = await GatewayHttp.ReadAsync<GatewayAnswer>(response);
         return new DeviceTransferCodeRequest(answer?.Message ?? string.Empty, answer?.TransferCode ?? string.Empty);
     }
 
@@ -81,7 +81,7 @@ public sealed class AccountService
     {
         using var http = GatewayHttp.CreateClient();
         using var response = await http.PostAsJsonAsync("v1/auth/password-reset/request", new { email });
-        var answer = await GatewayHttp.ReadAsync<DeviceTransferAnswer>(response);
+        var answer = await GatewayHttp.ReadAsync<GatewayAnswer>(response);
         return string.IsNullOrWhiteSpace(answer?.Message)
             ? LocalizationManager.Get("PasswordResetCodeIssued")
             : answer.Message;
@@ -200,7 +200,7 @@ public sealed class AccountService
         }
     }
 
-    private sealed record DeviceTransferAnswer(string? Message, string? TransferCode);
+    private sealed record GatewayAnswer(string? Message, string? TransferCode);
 
     private sealed record ErrorAnswer(string? Code);
 }

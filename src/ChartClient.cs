@@ -14,7 +14,7 @@ public sealed class ChartClient
 
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
 
-    public static string BaseUrl =>
+    private static string BaseUrl =>
         (Environment.GetEnvironmentVariable("SYMBOLTRACKER_CHART_URL") is { Length: > 0 } url ? url : PublicChartBaseUrl)
         .Trim().TrimEnd('/');
 
@@ -41,7 +41,11 @@ public sealed class ChartClient
 
         using (document)
         {
-            var chart = document.RootElement.GetProperty("chart");
+            if (!document.RootElement.TryGetProperty("chart", out var chart))
+            {
+                throw new InvalidOperationException(LocalizationManager.Get("DataProviderError"));
+            }
+
             if (chart.TryGetProperty("error", out var error) && error.ValueKind == JsonValueKind.Object)
             {
                 throw new InvalidOperationException(

@@ -7,8 +7,6 @@ namespace SymbolTracker;
 /// </summary>
 public static class PerformanceCalculator
 {
-    public static readonly IReadOnlyList<string> AvailablePeriods = ["1D", "1W", "1M", "3M", "6M", "YTD", "1Y", "2Y"];
-
     public static readonly IReadOnlyList<string> DefaultPeriods = ["1D", "1W", "1M", "YTD", "1Y"];
 
     /// <summary>
