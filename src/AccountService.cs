@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using SymbolTracker.Localization;
 
@@ -41,7 +40,7 @@ public sealed class AccountService
         using var http = GatewayHttp.CreateClient();
         using var response = await http.PostAsJsonAsync("v1/auth/login", new { email, password, deviceKey = _deviceKey });
         if (response.StatusCode == HttpStatusCode.Conflict
-            && await ReadCodeAsync(response) == DeviceActivationRequiredCode)
+            && await GatewayHttp.ReadTextAsync(response, ["code"]) == DeviceActivationRequiredCode)
         {
             throw new DeviceActivationRequiredException(
                 await GatewayHttp.ReadErrorAsync(response) ?? LocalizationManager.Get("DeviceTransferTitle"));
@@ -105,7 +104,8 @@ public sealed class AccountService
         }
 
         using var http = GatewayHttp.CreateClient();
-        using var response = await http.SendAsync(CreateAuthorizedRequest(HttpMethod.Get, "v1/me"));
+        using var request = CreateAuthorizedRequest(HttpMethod.Get, "v1/me");
+        using var response = await http.SendAsync(request);
         if (response.StatusCode == HttpStatusCode.Unauthorized)
         {
             ClearSession();
@@ -130,7 +130,8 @@ public sealed class AccountService
             if (IsSignedIn)
             {
                 using var http = GatewayHttp.CreateClient();
-                using var response = await http.SendAsync(CreateAuthorizedRequest(HttpMethod.Post, "v1/auth/logout"));
+                using var request = CreateAuthorizedRequest(HttpMethod.Post, "v1/auth/logout");
+                using var response = await http.SendAsync(request);
             }
         }
         catch
@@ -152,13 +153,8 @@ public sealed class AccountService
         ClearSession();
     }
 
-    private HttpRequestMessage CreateAuthorizedRequest(HttpMethod method, string path)
-    {
-        var request = new HttpRequestMessage(method, path);
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _session?.Token);
-        request.Headers.Add("X-Device-Key", _deviceKey);
-        return request;
-    }
+    private HttpRequestMessage CreateAuthorizedRequest(HttpMethod method, string path) =>
+        GatewayHttp.CreateRequest(method, path, _session?.Token, _deviceKey);
 
     private async Task StoreAuthAsync(HttpResponseMessage response)
     {
@@ -188,19 +184,5 @@ public sealed class AccountService
         AccountSessionStore.Clear();
     }
 
-    private static async Task<string?> ReadCodeAsync(HttpResponseMessage response)
-    {
-        try
-        {
-            return (await response.Content.ReadFromJsonAsync<ErrorAnswer>(GatewayHttp.JsonOptions))?.Code;
-        }
-        catch
-        {
-            return null;
-        }
-    }
-
     private sealed record GatewayAnswer(string? Message, string? TransferCode);
-
-    private sealed record ErrorAnswer(string? Code);
 }

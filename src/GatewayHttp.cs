@@ -1,4 +1,5 @@
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Text.Json;
 using SymbolTracker.Localization;
 
@@ -15,6 +16,21 @@ internal static class GatewayHttp
     public static HttpClient CreateClient() => Legal.LegalStartup.CreateHttpClient();
 
     /// <summary>
+    /// A request that carries the session token and, when known, this installation's device key.
+    /// </summary>
+    public static HttpRequestMessage CreateRequest(HttpMethod method, string path, string? bearerToken, string? deviceKey)
+    {
+        var request = new HttpRequestMessage(method, path);
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearerToken);
+        if (!string.IsNullOrWhiteSpace(deviceKey))
+        {
+            request.Headers.Add("X-Device-Key", deviceKey);
+        }
+
+        return request;
+    }
+
+    /// <summary>
     /// Throws with the "error" or "message" text of the body, else with "RequestFailedStatus".
     /// </summary>
     public static async Task EnsureSuccessAsync(HttpResponseMessage response, CancellationToken cancellationToken = default)
@@ -29,12 +45,21 @@ internal static class GatewayHttp
             ?? LocalizationManager.Format("RequestFailedStatus", (int)response.StatusCode, response.ReasonPhrase));
     }
 
-    public static async Task<string?> ReadErrorAsync(HttpResponseMessage response, CancellationToken cancellationToken = default)
+    public static Task<string?> ReadErrorAsync(HttpResponseMessage response, CancellationToken cancellationToken = default) =>
+        ReadTextAsync(response, ["error", "message"], cancellationToken);
+
+    /// <summary>
+    /// The first non-blank string among the named top-level fields of a JSON body, or null.
+    /// </summary>
+    public static async Task<string?> ReadTextAsync(
+        HttpResponseMessage response,
+        string[] names,
+        CancellationToken cancellationToken = default)
     {
         try
         {
             using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellationToken));
-            foreach (var name in new[] { "error", "message" })
+            foreach (var name in names)
             {
                 if (document.RootElement.TryGetProperty(name, out var text)
                     && text.ValueKind == JsonValueKind.String

@@ -1,5 +1,4 @@
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 
 namespace SymbolTracker.Legal;
@@ -18,7 +17,7 @@ public sealed class LegalApiClient(HttpClient http)
 
     public async Task<EulaAcceptanceStatusDto?> GetEulaStatusAsync(string bearerToken, string? deviceKey, CancellationToken cancellationToken)
     {
-        using var request = CreateRequest(HttpMethod.Get, "v1/legal/eula/status", bearerToken, deviceKey);
+        using var request = GatewayHttp.CreateRequest(HttpMethod.Get, "v1/legal/eula/status", bearerToken, deviceKey);
         using var response = await http.SendAsync(request, cancellationToken);
         return await GatewayHttp.ReadAsync<EulaAcceptanceStatusDto>(response, cancellationToken);
     }
@@ -30,21 +29,10 @@ public sealed class LegalApiClient(HttpClient http)
         string locale,
         CancellationToken cancellationToken)
     {
-        using var request = CreateRequest(HttpMethod.Post, "v1/legal/eula/accept", bearerToken, deviceKey);
+        using var request = GatewayHttp.CreateRequest(HttpMethod.Post, "v1/legal/eula/accept", bearerToken, deviceKey);
         request.Content = JsonContent.Create(new { version = eulaVersion, locale });
         using var response = await http.SendAsync(request, cancellationToken);
         await GatewayHttp.EnsureSuccessAsync(response, cancellationToken);
     }
 
-    private static HttpRequestMessage CreateRequest(HttpMethod method, string path, string bearerToken, string? deviceKey)
-    {
-        var request = new HttpRequestMessage(method, path);
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearerToken);
-        if (!string.IsNullOrWhiteSpace(deviceKey))
-        {
-            request.Headers.Add("X-Device-Key", deviceKey);
-        }
-
-        return request;
-    }
 }
