@@ -39,8 +39,10 @@ public partial class AccountWindow : Window
         PopulateLanguageCombo();
         RefreshUi();
         // This sets which sign-in tab button answers Enter. It depends on SignedOutTabs.IsVisible,
-        // so it is run again from RefreshUi and on tab changes.
+        // which is false until the window is shown, so it is run again whenever that changes, from
+        // RefreshUi and on tab changes.
         UpdateDefaultButton();
+        SignedOutTabs.IsVisibleChanged += (_, _) => UpdateDefaultButton();
     }
 
     private void ApplyLocalizedStaticUi()
@@ -607,6 +609,11 @@ public partial class AccountWindow : Window
             // Passwords are cleared before RefreshUi shows the sign-in tabs again.
             ClearPasswordFields();
             RefreshUi();
+        }
+        catch (Exception ex)
+        {
+            RefreshPlanStatusText.Foreground = new SolidColorBrush(Color.FromRgb(0xc0, 0x00, 0x00));
+            RefreshPlanStatusText.Text = ex.Message;
         }
         finally
         {

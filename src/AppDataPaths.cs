@@ -8,7 +8,7 @@ internal static class AppDataPaths
 {
     /// <summary>
     /// The database's -wal and -shm companions are copied with it, so unflushed SQLite writes are
-    /// carried over.
+    /// carried over; they are never copied beside a database already in the data folder.
     /// </summary>
     private static readonly string[] LegacyFileNames =
     [
@@ -45,8 +45,12 @@ internal static class AppDataPaths
         }
 
         // Copy only: the original EXE-adjacent files remain as rollback evidence.
+        bool databaseInPlace = File.Exists(Path.Combine(destinationDirectory, "market-data.db"));
         foreach (string fileName in LegacyFileNames)
         {
+            if (databaseInPlace && fileName.StartsWith("market-data.db-", StringComparison.Ordinal))
+                continue;
+
             CopyIfMissing(Path.Combine(sourceDirectory, fileName), Path.Combine(destinationDirectory, fileName));
         }
     }

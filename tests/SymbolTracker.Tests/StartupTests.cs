@@ -51,12 +51,20 @@ public class StartupTests
         var legacy = Directory.CreateTempSubdirectory("symboltracker-legacy-").FullName;
         File.WriteAllText(Path.Combine(legacy, "config.json"), "legacy config");
         File.WriteAllText(Path.Combine(legacy, "market-data.db"), "legacy database");
+        File.WriteAllText(Path.Combine(legacy, "market-data.db-wal"), "legacy journal");
         File.WriteAllText(Path.Combine(data, "config.json"), "current config");
 
         AppDataPaths.InitializeAndMigrateLegacy(legacy);
 
         Assert.Equal("current config", File.ReadAllText(Path.Combine(data, "config.json")));
         Assert.Equal("legacy database", File.ReadAllText(Path.Combine(data, "market-data.db")));
+        Assert.Equal("legacy journal", File.ReadAllText(Path.Combine(data, "market-data.db-wal")));
+
+        // A clean close of the migrated database removes its journal; a later start must not bring
+        // the legacy one back beside it.
+        File.Delete(Path.Combine(data, "market-data.db-wal"));
+        AppDataPaths.InitializeAndMigrateLegacy(legacy);
+        Assert.False(File.Exists(Path.Combine(data, "market-data.db-wal")));
         Assert.False(File.Exists(Path.Combine(data, "legal-cache.json")));
         Assert.Empty(Directory.GetFiles(data, "*.migrating"));
         Assert.True(File.Exists(Path.Combine(legacy, "market-data.db")));
@@ -107,6 +115,14 @@ public class StartupTests
             Assert.Equal("de", LocalizationManager.PreferenceCode);
             Assert.Equal("Schließen", LocalizationManager.Get("Close"));
             Assert.Equal("A 1D: +1,50% ≥ 1,00%", LocalizationManager.Format("AlertTriggeredLine", "A", "1D", 1.5, "≥", 1.0));
+
+            // The hour, day and week descriptions take no argument in any language.
+            foreach (var language in LocalizationManager.LanguageOptions)
+            {
+                LocalizationManager.Initialize(language.Code);
+                Assert.All(new[] { "PeriodDescHours", "PeriodDescDays", "PeriodDescWeeks" },
+                    key => Assert.DoesNotContain("{", LocalizationManager.Format(key)));
+            }
 
             CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo("pt-BR");
             LocalizationManager.Initialize("pt");
