@@ -45,7 +45,7 @@ internal static class AppDataPaths
         }
 
         // Copy only: the original EXE-adjacent files remain as rollback evidence.
-        bool databaseInPlace = File.Exists(Path.Combine(destinationDirectory, "market-data.db"));
+        bool databaseInPlace = File.Exists(MarketDataPath);
         foreach (string fileName in LegacyFileNames)
         {
             if (databaseInPlace && fileName.StartsWith("market-data.db-", StringComparison.Ordinal))
