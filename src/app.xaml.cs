@@ -101,13 +101,13 @@ public partial class App : Application
             return;
         }
 
-        string legacyDirectory = AppDataPaths.DataDirectory;
-        GatewayEndpoints.Initialize(legacyDirectory);
+        string dataDirectory = AppDataPaths.DataDirectory;
+        GatewayEndpoints.Initialize(dataDirectory);
         string language = Localization.LocalizationManager.EffectiveCulture.TwoLetterISOLanguageName;
         // First launch means there is no config file and no accepted EULA version stored, and it
         // only controls whether the new-user tips appear after acceptance.
         bool isFirstLaunch = !File.Exists(AppDataPaths.ConfigPath)
-            && Legal.LegalAcceptanceStore.Load(legacyDirectory).AcceptedEulaVersion is null;
+            && Legal.LegalAcceptanceStore.Load(dataDirectory).AcceptedEulaVersion is null;
         string? accountToken = null;
         string deviceKey = AccountDeviceStore.GetOrCreateDeviceKey();
         try
@@ -126,7 +126,7 @@ public partial class App : Application
         try
         {
             startup = await Legal.LegalStartup.PrepareAsync(
-                legacyDirectory, language, accountToken, deviceKey);
+                dataDirectory, language, accountToken, deviceKey);
         }
         catch (Exception ex)
         {
@@ -151,7 +151,7 @@ public partial class App : Application
             try
             {
                 await Legal.LegalStartup.SyncAcceptanceToServerIfSignedInAsync(
-                    legacyDirectory, startup.Pack.RequiredEulaVersion,
+                    dataDirectory, startup.Pack.RequiredEulaVersion,
                     accountToken, deviceKey, language);
             }
             catch (Exception)
@@ -161,7 +161,7 @@ public partial class App : Application
                 try
                 {
                     Legal.LegalAcceptanceStore.SaveAcceptedEula(
-                        legacyDirectory, startup.Pack.RequiredEulaVersion, false);
+                        dataDirectory, startup.Pack.RequiredEulaVersion, false);
                 }
                 catch (Exception saveEx)
                 {
@@ -196,7 +196,7 @@ public partial class App : Application
             // update exists or pending release notes remain.
             await CheckForUpdatesAsync(mainWindow);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             MessageBox.Show(ex.Message, "Symbol Tracker", MessageBoxButton.OK, MessageBoxImage.Error);
             Shutdown(1);
