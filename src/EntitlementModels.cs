@@ -24,7 +24,7 @@ public sealed class Entitlement
 {
     public string Plan { get; set; } = "free";
     public string Status { get; set; } = "none";
-    public System.DateTimeOffset? ValidUntil { get; set; }
+    public DateTimeOffset? ValidUntil { get; set; }
     public string? Email { get; set; }
     public EntitlementFeatures Features { get; set; } = new();
 
@@ -33,7 +33,7 @@ public sealed class Entitlement
     /// counts.
     /// </summary>
     [JsonIgnore]
-    public bool IsPro => string.Equals(Plan, "pro", System.StringComparison.OrdinalIgnoreCase);
+    public bool IsPro => string.Equals(Plan, "pro", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// Fallback entitlement used wherever a response lacks one: 3 symbols, 15-minute manual
