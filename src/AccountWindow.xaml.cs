@@ -414,7 +414,7 @@ public partial class AccountWindow : Window
     /// window without confirming, throws InvalidOperationException, so RunAuthAsync shows it as an
     /// ordinary sign-in error and does not clear passwords or refresh.
     /// </summary>
-    private async System.Threading.Tasks.Task LoginWithDeviceTransferPromptAsync(string email, string password)
+    private async Task LoginWithDeviceTransferPromptAsync(string email, string password)
     {
         try
         {
@@ -684,12 +684,12 @@ public partial class AccountWindow : Window
         }
     }
 
-    private async System.Threading.Tasks.Task RunAuthAsync(
+    private async Task RunAuthAsync(
         TextBlock errorText,
         TextBox emailTextBox,
         PasswordBox passwordBox,
         PasswordBox? confirmPasswordBox,
-        Func<System.Threading.Tasks.Task> action)
+        Func<Task> action)
     {
         if (_busy)
         {
