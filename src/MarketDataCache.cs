@@ -207,7 +207,7 @@ public sealed class MarketDataCache
             // before 1,636,928,000 are deleted. Rows at exactly the cutoff are kept.
             pruneCommand.Parameters.AddWithValue(
                 "$oldestTimestamp",
-                newest - (long)TimeSpan.FromDays(730).TotalSeconds);
+                newest - (long)TimeSpan.FromDays(MarketDataService.HistoryDays).TotalSeconds);
             pruneCommand.ExecuteNonQuery();
         }
 
